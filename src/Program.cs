@@ -10,7 +10,9 @@ internal static class Program {
     [STAThread]
     static void Main(string[] args) {
         string mode = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "/c";
-        if (mode.StartsWith("/c"))
+        if (mode.StartsWith("/s"))
+            Application.Run(new SaverForm(new Renderer(new Settings())));
+        else if (mode.StartsWith("/c"))
             MessageBox.Show("This screen saver has no options that you can set.", "SpookySaver",
                             MessageBoxButtons.OK, MessageBoxIcon.Information);
     }

@@ -1,0 +1,38 @@
+/* Stand-in, not part of the saver: the few Windows functions SpookySaver calls to make and use its
+ * OpenGL context (user32 GetDC; gdi32 ChoosePixelFormat, SetPixelFormat, SwapBuffers; opengl32
+ * wglCreateContext, wglMakeCurrent, wglGetProcAddress), written over GLX and Xlib so that the saver
+ * runs under Mono on X11. There a Form's Handle is its X11 window id, so the window id serves as
+ * the device context, and the context takes that window's visual. Built and mapped off Windows only
+ * (stubs.targets, SpookySaver.exe.config). */
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
+#include <GL/glx.h>
+
+static Display *dpy;
+
+static Display *display(void) {
+    if (!dpy) dpy = XOpenDisplay(NULL);
+    return dpy;
+}
+
+void *GetDC(void *hwnd) { return hwnd; }
+
+int ChoosePixelFormat(void *hdc, const void *pfd) { return 1; }
+
+int SetPixelFormat(void *hdc, int format, const void *pfd) { return 1; }
+
+void *wglCreateContext(void *hdc) {
+    XWindowAttributes wa; XVisualInfo tmpl, *vi; int n; GLXContext ctx;
+    if (!display() || !XGetWindowAttributes(dpy, (Window)hdc, &wa)) return NULL;
+    tmpl.visualid = XVisualIDFromVisual(wa.visual);
+    if (!(vi = XGetVisualInfo(dpy, VisualIDMask, &tmpl, &n))) return NULL;
+    ctx = glXCreateContext(dpy, vi, NULL, True);
+    XFree(vi);
+    return ctx;
+}
+
+int wglMakeCurrent(void *hdc, void *hglrc) { return glXMakeCurrent(display(), (Window)hdc, (GLXContext)hglrc); }
+
+int SwapBuffers(void *hdc) { glXSwapBuffers(display(), (Window)hdc); return 1; }
+
+void *wglGetProcAddress(const char *name) { return (void *)glXGetProcAddressARB((const GLubyte *)name); }

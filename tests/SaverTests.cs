@@ -1,0 +1,46 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SpookySaver.Tests {
+/// <summary>
+/// Runs the saver's own window and GL context; needs an X display (xvfb-run) with Mesa.
+/// </summary>
+public class SaverTests {
+    // Runs the message loop for the given time, or until done says so.
+    static void Pump(double seconds, Func<bool> done = null) {
+        var sw = Stopwatch.StartNew();
+        while (sw.Elapsed.TotalSeconds < seconds && (done == null || !done())) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
+    }
+
+    static int Colours(Bitmap b) {
+        var seen = new System.Collections.Generic.HashSet<int>();
+        for (int y = 0; y < b.Height; y += 7) for (int x = 0; x < b.Width; x += 7) seen.Add(b.GetPixel(x, y).ToArgb());
+        return seen.Count;
+    }
+
+    [Fact]
+    public void SaverWindowAnimatesAndClosesOnAKey() {
+        var renderer = new Renderer(new Settings());
+        var form = new SaverForm(renderer);
+        bool closed = false;
+        form.FormClosed += (s, e) => closed = true;
+        form.Show();
+        Pump(1.5);
+        int w = form.ClientSize.Width, h = form.ClientSize.Height;
+        Bitmap first = renderer.ReadBack(0, w, h);
+        Pump(1.5);
+        Bitmap second = renderer.ReadBack(0, w, h);
+        Assert.True(Colours(first) > 50, "the frame is flat");
+        int changed = 0;
+        for (int y = 0; y < h; y += 7) for (int x = 0; x < w; x += 7) if (first.GetPixel(x, y) != second.GetPixel(x, y)) changed++;
+        Assert.True(changed > 100, "the frames do not change");
+        // A real key press through the X server (XTEST), as a user would give it.
+        Process.Start("xdotool", "key a").WaitForExit();
+        Pump(10, () => closed);
+        Assert.True(closed);
+    }
+}
+}
