@@ -12,6 +12,9 @@ internal static class Program {
         string mode = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "/c";
         if (mode.StartsWith("/s"))
             Application.Run(new SaverForm(new Renderer(new Settings())));
+        else if (mode.StartsWith("/p"))
+            Application.Run(new Preview(new Renderer(new Settings()),
+                                        new IntPtr(long.Parse(mode.Length > 3 ? mode.Substring(3) : args[1]))));
         else if (mode.StartsWith("/c"))
             MessageBox.Show("This screen saver has no options that you can set.", "SpookySaver",
                             MessageBoxButtons.OK, MessageBoxIcon.Information);

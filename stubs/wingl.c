@@ -1,9 +1,10 @@
 /* Stand-in, not part of the saver: the few Windows functions SpookySaver calls to make and use its
- * OpenGL context (user32 GetDC; gdi32 ChoosePixelFormat, SetPixelFormat, SwapBuffers; opengl32
- * wglCreateContext, wglMakeCurrent, wglGetProcAddress), written over GLX and Xlib so that the saver
- * runs under Mono on X11. There a Form's Handle is its X11 window id, so the window id serves as
- * the device context, and the context takes that window's visual. Built and mapped off Windows only
- * (stubs.targets, SpookySaver.exe.config). */
+ * OpenGL context and to reach the preview's window (user32 GetDC, IsWindow, GetClientRect; gdi32
+ * ChoosePixelFormat, SetPixelFormat, SwapBuffers; opengl32 wglCreateContext, wglMakeCurrent,
+ * wglGetProcAddress), written over GLX and Xlib so that the saver runs under Mono on X11. There a
+ * Form's Handle is its X11 window id, so the window id serves as the device context, and the
+ * context takes that window's visual. Built and mapped off Windows only (stubs.targets,
+ * SpookySaver.exe.config). */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <GL/glx.h>
@@ -15,7 +16,28 @@ static Display *display(void) {
     return dpy;
 }
 
+static int quiet(Display *d, XErrorEvent *e) { return 0; }
+
+/* A window id that is gone raises BadWindow, on which Xlib's default handler would end the process. */
+static int attributes(void *hwnd, XWindowAttributes *wa) {
+    int (*old)(Display *, XErrorEvent *) = XSetErrorHandler(quiet);
+    int ok = display() && XGetWindowAttributes(dpy, (Window)hwnd, wa);
+    XSetErrorHandler(old);
+    return ok;
+}
+
 void *GetDC(void *hwnd) { return hwnd; }
+
+int IsWindow(void *hwnd) { XWindowAttributes wa; return attributes(hwnd, &wa); }
+
+typedef struct { int left, top, right, bottom; } RECT;
+
+int GetClientRect(void *hwnd, RECT *r) {
+    XWindowAttributes wa;
+    if (!attributes(hwnd, &wa)) return 0;
+    r->left = r->top = 0; r->right = wa.width; r->bottom = wa.height;
+    return 1;
+}
 
 int ChoosePixelFormat(void *hdc, const void *pfd) { return 1; }
 
@@ -23,7 +45,7 @@ int SetPixelFormat(void *hdc, int format, const void *pfd) { return 1; }
 
 void *wglCreateContext(void *hdc) {
     XWindowAttributes wa; XVisualInfo tmpl, *vi; int n; GLXContext ctx;
-    if (!display() || !XGetWindowAttributes(dpy, (Window)hdc, &wa)) return NULL;
+    if (!attributes(hdc, &wa)) return NULL;
     tmpl.visualid = XVisualIDFromVisual(wa.visual);
     if (!(vi = XGetVisualInfo(dpy, VisualIDMask, &tmpl, &n))) return NULL;
     ctx = glXCreateContext(dpy, vi, NULL, True);

@@ -42,5 +42,25 @@ public class SaverTests {
         Pump(10, () => closed);
         Assert.True(closed);
     }
+
+    [Fact]
+    public void PreviewPaintsIntoTheGivenWindowUntilItIsGone() {
+        var target = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
+                                Bounds = new Rectangle(0, 0, 200, 150), BackColor = Color.Black };
+        target.Show();
+        Pump(0.5);
+        var preview = new Preview(new Renderer(new Settings()), target.Handle);
+        bool ended = false;
+        preview.ThreadExit += (s, e) => ended = true;
+        Pump(2);
+        using (var shot = new Bitmap(200, 150)) {
+            using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(target.PointToScreen(Point.Empty), Point.Empty, shot.Size);
+            Assert.True(Colours(shot) > 50, "the preview paints nothing into the window");
+        }
+        Assert.False(ended);
+        target.Dispose();
+        Pump(10, () => ended);
+        Assert.True(ended);
+    }
 }
 }
