@@ -4,7 +4,11 @@
  * wglGetProcAddress), written over GLX and Xlib so that the saver runs under Mono on X11. There a
  * Form's Handle is its X11 window id, so the window id serves as the device context, and the
  * context takes that window's visual. Built and mapped off Windows only (stubs.targets,
- * SpookySaver.exe.config). */
+ * SpookySaver.exe.config).
+ * Debian 12's Mesa llvmpipe can stall for seconds on anisotropic texture sampling, so the context is
+ * made without that extension (unless MESA_EXTENSION_OVERRIDE is set already): Renderer's request
+ * for 8x anisotropy is then refused, and its textures filter trilinearly. */
+#include <stdlib.h>
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <GL/glx.h>
@@ -48,6 +52,7 @@ void *wglCreateContext(void *hdc) {
     if (!attributes(hdc, &wa)) return NULL;
     tmpl.visualid = XVisualIDFromVisual(wa.visual);
     if (!(vi = XGetVisualInfo(dpy, VisualIDMask, &tmpl, &n))) return NULL;
+    setenv("MESA_EXTENSION_OVERRIDE", "-GL_EXT_texture_filter_anisotropic -GL_ARB_texture_filter_anisotropic", 0);
     ctx = glXCreateContext(dpy, vi, NULL, True);
     XFree(vi);
     return ctx;
