@@ -41,10 +41,12 @@ internal class Preview : ApplicationContext {
     }
 
     private void Frame() {
-        if (!IsWindow(parent)) { timer.Dispose(); hidden.Dispose(); ExitThread(); return; }
         renderer.Draw(w, h, vps, clock.Elapsed.TotalSeconds, fbo, 1f, false, false);
-        using (Bitmap bmp = renderer.ReadBack(fbo, w, h))
-        using (Graphics g = Graphics.FromHwnd(parent)) g.DrawImage(bmp, 0, 0);
+        using (Bitmap bmp = renderer.ReadBack(fbo, w, h)) {
+            // Asked just before painting: the window may close while the frame is drawn.
+            if (!IsWindow(parent)) { timer.Dispose(); hidden.Dispose(); ExitThread(); return; }
+            using (Graphics g = Graphics.FromHwnd(parent)) g.DrawImage(bmp, 0, 0);
+        }
     }
 }
 }
