@@ -6,7 +6,8 @@ using Xunit;
 
 namespace SpookySaver.Tests {
 /// <summary>
-/// Runs the saver's own window and GL context; needs an X display (xvfb-run) with Mesa.
+/// Runs the saver window and the preview, each with its own GL context; needs an X display
+/// (xvfb-run) with Mesa.
 /// </summary>
 public class SaverTests {
     // Runs the message loop for the given time, or until done says so.
