@@ -1,12 +1,6 @@
 using System;
 
 
-using System.Linq;
-
-
-using System.Windows.Forms;
-
-
 
 namespace SpookySaver
 

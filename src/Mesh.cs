@@ -1,7 +1,3 @@
-using System.Windows.Forms;
-
-
-
 namespace SpookySaver
 
 {

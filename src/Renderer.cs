@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 
 namespace SpookySaver {
 // ------------------------------------------------------------ GL renderer
