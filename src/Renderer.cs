@@ -365,10 +365,10 @@ void main(){
     /// </summary>
     public static uint MakeTexture(int w, int h, uint ifmt, uint fmt, uint type) {
         uint t; GL.GenTextures(1, out t);
-        GL.BindTexture(3553, t);
-        GL.TexImage2D(3553, 0, (int)ifmt, w, h, 0, fmt, type, IntPtr.Zero);
-        GL.TexParameteri(3553, 0x2801, 0x2601);
-        GL.TexParameteri(3553, 0x2800, 0x2601);
+        GL.BindTexture(GL.TEXTURE_2D, t);
+        GL.TexImage2D(GL.TEXTURE_2D, 0, (int)ifmt, w, h, 0, fmt, type, IntPtr.Zero);
+        GL.TexParameteri(GL.TEXTURE_2D, GL.TEXTURE_MIN_FILTER, GL.LINEAR);
+        GL.TexParameteri(GL.TEXTURE_2D, GL.TEXTURE_MAG_FILTER, GL.LINEAR);
         return t;
     }
 
@@ -403,7 +403,7 @@ void main(){
         GL.BindFramebuffer(GL.DRAW_FRAMEBUFFER, hdrFbo);
         // Resolves the multisampled buffer into hdrTex at the same size. Only the color buffer is
         // copied, and no scaling happens.
-        GL.BlitFramebuffer(0, 0, rw, rh, 0, 0, rw, rh, 0x00004000, 0x2600);
+        GL.BlitFramebuffer(0, 0, rw, rh, 0, 0, rw, rh, GL.COLOR_BUFFER_BIT, 0x2600);
         GL.ActiveTexture(0x84C0);
         GL.BindTexture(GL.TEXTURE_2D, hdrTex);
         // Must follow the blit, because bloom reads mip levels 3, 4.5 and 6 of this frame's image.
@@ -545,9 +545,9 @@ void main(){
             // Units 0 and 1 match the baseTex and rmTex sampler uniforms. Unit 0 is left active
             // afterwards.
             GL.ActiveTexture(0x84C0);
-            GL.BindTexture(3553, m.Base);
+            GL.BindTexture(GL.TEXTURE_2D, m.Base);
             GL.ActiveTexture(0x84C1);
-            GL.BindTexture(3553, m.Rm);
+            GL.BindTexture(GL.TEXTURE_2D, m.Rm);
             GL.ActiveTexture(0x84C0);
             // The kind uniform is the mesh index, which selects the shader branch.
             GL.Uniform1i(U(objProg, "kind"), k);
