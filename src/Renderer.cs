@@ -20,7 +20,7 @@ internal class Renderer {
     /// <summary>
     /// Indexed by kind, in the same order as NAMES.
     /// </summary>
-    private Mesh[] meshes = new Mesh[8];
+    private Mesh[] meshes = new Mesh[Choreo.KINDS];
     private uint objProg, bgProg, bgVao, dummyTex;
     private uint msFbo, msColor, msDepth, hdrFbo, hdrTex, postProg;
     private int fbW, fbH, samples;
@@ -35,7 +35,7 @@ internal class Renderer {
     /// Each kind starts with room for 64 instances of 20 floats. DrawView doubles the array when it
     /// runs out.
     /// </summary>
-    public Renderer(Settings s) { st = s; for (int k = 0; k < 8; k++) inst[k] = new float[20 * 64]; }
+    public Renderer(Settings s) { st = s; for (int k = 0; k < Choreo.KINDS; k++) inst[k] = new float[20 * 64]; }
 
     private static Stream Res(string name) {
         Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
@@ -266,7 +266,7 @@ void main(){
         // A 1x1 gray texture gives the untextured kinds valid samplers on units 0 and 1.
         using (var dummy = new Bitmap(1, 1)) { dummy.SetPixel(0, 0, Color.Gray); dummyTex = Texture(dummy); }
 
-        for (int i = 0; i < 8; i++) {
+        for (int i = 0; i < Choreo.KINDS; i++) {
             var m = new Mesh();
             using (Stream s = new GZipStream(Res(NAMES[i] + ".mesh"), CompressionMode.Decompress))
             using (var br = new BinaryReader(s)) {
@@ -373,8 +373,8 @@ void main(){
     }
 
     // packed per-instance attributes
-    private float[][] inst = new float[8][];
-    private int[] instN = new int[8];
+    private float[][] inst = new float[Choreo.KINDS][];
+    private int[] instN = new int[Choreo.KINDS];
 
     // one frame: the same 3D layout rendered from each viewport's own camera,
     // then a post pass that lands it in `target` at (w,h) - mapped for its color space
@@ -460,7 +460,7 @@ void main(){
 
         // camera
         float ct = (float)t;
-        const float camD = 3.0f;
+        const float camD = Choreo.CAM_D;
         // Streak pushes the eye sideways and back. With streak 0 the eye sits at (0, 0, camD)
         // looking at the origin.
         V3 eye = new V3(1.1f * streak * (float)Math.Sin(ct * 0.23), 0.6f * streak * (float)Math.Sin(ct * 0.17 + 1.0), camD + 0.30f * streak);
@@ -471,7 +471,7 @@ void main(){
         float[] proj = M4.Perspective(fov, aspect, 0.1f, 30f);
         float[] vp = M4.Mul(proj, view);
 
-        for (int k = 0; k < 8; k++) instN[k] = 0;
+        for (int k = 0; k < Choreo.KINDS; k++) instN[k] = 0;
         for (int i = 0; i < n; i++) {
             Pose pp = pose[i];
             // Objects scaled to almost nothing are skipped before any culling work.
@@ -532,7 +532,7 @@ void main(){
         GL.Uniform3f(U(objProg, "hot"), pal[3]*4, pal[4]*4, pal[5]*4);
         GL.Uniform1i(U(objProg, "baseTex"), 0);
         GL.Uniform1i(U(objProg, "rmTex"), 1);
-        for (int k = 0; k < 8; k++) {
+        for (int k = 0; k < Choreo.KINDS; k++) {
             if (instN[k] == 0) continue;
             Mesh m = meshes[k];
             GL.BindVertexArray(m.Vao);
