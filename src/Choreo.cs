@@ -543,7 +543,7 @@ namespace SpookySaver
 
             // In a 70% share of windows, a flip plays during the first `length` fraction of the
             // window.
-            if (Hash((int)(k * 7919 + i * 31), 29) < 0.7f && f < length)
+            if (Hash(k * 7919 + i * 31, 29) < 0.7f && f < length)
 
             {
 
@@ -552,11 +552,11 @@ namespace SpookySaver
 
                 // The flip turns one or two whole turns, so it ends at the starting orientation
                 // and the finished flip causes no jump.
-                float target = Hash((int)(k * 7919 + i * 31), 30) < 0.3f ? 2 : 1;
+                float target = Hash(k * 7919 + i * 31, 30) < 0.3f ? 2 : 1;
 
-                V3 ax = FLIP_AXES[(int)(Hash((int)(k * 7919 + i * 31), 33) * FLIP_AXES.Length) % FLIP_AXES.Length];
+                V3 ax = FLIP_AXES[(int)(Hash(k * 7919 + i * 31, 33) * FLIP_AXES.Length) % FLIP_AXES.Length];
 
-                q = q * Q.Axis(ax, e * target * 6.2831855f * (Hash((int)(k * 7919 + i * 31), 34) < 0.5f ? -1 : 1));
+                q = q * Q.Axis(ax, e * target * 6.2831855f * (Hash(k * 7919 + i * 31, 34) < 0.5f ? -1 : 1));
 
             }
 
