@@ -237,7 +237,7 @@ namespace SpookySaver
 
             // Must count rings exactly as the loop below does, so that idx ends at n. The extra 1
             // is the centre figure at index 0.
-            for (int k = 0; k < nRing; k++) n += Math.Max(6, (int)Math.Round(2 * Math.PI * (r0 + k * dR) / (0.29f * dens)));
+            for (int k = 0; k < nRing; k++) n += Math.Max(6, (int)Math.Round(2 * Math.PI * (r0 + k * dR) / dR));
 
             Ensure(n); Pose[] o = toB ? b : a;
 
@@ -255,7 +255,7 @@ namespace SpookySaver
 
                 float R = r0 + k * dR;
 
-                int m = Math.Max(6, (int)Math.Round(2 * Math.PI * R / (0.29f * dens)));
+                int m = Math.Max(6, (int)Math.Round(2 * Math.PI * R / dR));
 
                 float dense = (0.10f + 0.26f * Hash(k, 7)) * (k % 2 == 0 ? 1 : -1);
 
