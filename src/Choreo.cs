@@ -159,25 +159,25 @@ namespace SpookySaver
 
         {
 
-            float asp = Aspect, area = 1.0f;
+            float asp = Aspect, halfH = 1.0f;
 
             V3 heading = new V3(1.0f, -0.55f, 0).Norm;
 
             V3 lateralU = new V3(-heading.Y, heading.X, 0);
 
-            float zLevels = 0.30f * dens, dLatSp = 0.27f * dens;
+            float dAlongSp = 0.30f * dens, dLatSp = 0.27f * dens;
 
             // Half-extents of the screen rectangle projected onto the heading and lateral axes,
             // plus a margin, so the rotated stream grid still covers the whole view.
-            float half = asp * Math.Abs(heading.X) + area * Math.Abs(heading.Y) + 0.45f;
+            float half = asp * Math.Abs(heading.X) + halfH * Math.Abs(heading.Y) + 0.45f;
 
-            float halfLat = asp * Math.Abs(lateralU.X) + area * Math.Abs(lateralU.Y) + 0.35f;
+            float halfLat = asp * Math.Abs(lateralU.X) + halfH * Math.Abs(lateralU.Y) + 0.35f;
 
-            int nLat = (int)Math.Ceiling(2 * halfLat / dLatSp), nStream = (int)Math.Ceiling(2 * half / zLevels);
+            int nLat = (int)Math.Ceiling(2 * halfLat / dLatSp), nStream = (int)Math.Ceiling(2 * half / dAlongSp);
 
             int n = nLat * nStream; Ensure(n); Pose[] o = toB ? b : a;
 
-            float wrap = nStream * zLevels; float hr = (float)Math.Atan2(heading.Y, heading.X);
+            float wrap = nStream * dAlongSp; float hr = (float)Math.Atan2(heading.Y, heading.X);
 
             for (int i = 0; i < n; i++)
 
@@ -187,7 +187,7 @@ namespace SpookySaver
 
                 // along wraps within [-wrap/2, wrap/2), so figures leaving one end re-enter at the
                 // other. The Hash(j, 5) offset desynchronises the lanes.
-                float speed = 0.28f + 0.42f * Hash(j, 3), along = Mod(k * zLevels + t * speed + Hash(j, 5) * wrap, wrap) - wrap / 2;
+                float speed = 0.28f + 0.42f * Hash(j, 3), along = Mod(k * dAlongSp + t * speed + Hash(j, 5) * wrap, wrap) - wrap / 2;
 
                 float ph = (float)(2 * Math.PI * along / 1.7 - 2.6 * t + j * 0.5);
 
@@ -257,7 +257,7 @@ namespace SpookySaver
 
                 int m = Math.Max(6, (int)Math.Round(2 * Math.PI * R / dR));
 
-                float dense = (0.10f + 0.26f * Hash(k, 7)) * (k % 2 == 0 ? 1 : -1);
+                float speed = (0.10f + 0.26f * Hash(k, 7)) * (k % 2 == 0 ? 1 : -1);
 
                 float start = Hash(k, 11) * 6.283f;
 
@@ -267,15 +267,15 @@ namespace SpookySaver
 
                 {
 
-                    // Odd rings get a negative dense, so neighbouring rings turn in opposite
+                    // Odd rings get a negative speed, so neighbouring rings turn in opposite
                     // directions.
-                    float th = start + dense * t + j * 6.2831855f / m;
+                    float th = start + speed * t + j * 6.2831855f / m;
 
                     float zj = 0.07f * Sin(3.0f * th + t) + 0.25f * wave;
 
                     o[idx].P = c + new V3(R * Cos(th), R * Sin(th), zj);
 
-                    o[idx].R = Q.Axis(new V3(0, 0, 1), th - 1.5708f + (dense > 0 ? 0.25f : -0.25f))
+                    o[idx].R = Q.Axis(new V3(0, 0, 1), th - 1.5708f + (speed > 0 ? 0.25f : -0.25f))
 
                              * Q.Axis(new V3(0, 1, 0), 0.45f * Sin(t * 0.9 + j * 1.3 + k))
 
@@ -360,21 +360,21 @@ namespace SpookySaver
 
         {
 
-            float asp = Aspect, sx = 1.0f;
+            float asp = Aspect, halfH = 1.0f;
 
             float ds = 0.255f * dens;
 
-            int cols = (int)Math.Ceiling(2 * asp / ds), rows = (int)Math.Ceiling(2 * sx / ds);
+            int cols = (int)Math.Ceiling(2 * asp / ds), rows = (int)Math.Ceiling(2 * halfH / ds);
 
             int m = cols * rows; Ensure(m); Pose[] o = toB ? b : a;
 
             // Figures are dealt round-robin onto 6 knot strands, with ceil(m/6) slots per strand.
             // param is a figure's fraction of the way along its strand.
-            int nStrands = (m + 6 - 1) / 6;
+            int perStrand = (m + 6 - 1) / 6;
 
             float ct = Mod(lt, CYC);
 
-            float rGrid = (float)Math.Sqrt(asp * asp + sx * sx);
+            float rGrid = (float)Math.Sqrt(asp * asp + halfH * halfH);
 
             for (int i = 0; i < m; i++)
 
@@ -396,7 +396,7 @@ namespace SpookySaver
 
                 int si = i % 6;
 
-                float param = (float)(i / 6) / nStrands;
+                float param = (float)(i / 6) / perStrand;
 
                 float th = (float)(param * 2 * Math.PI + t * (0.32f + 0.05f * (si % 3)) + si * 0.9f);
 
