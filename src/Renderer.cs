@@ -441,8 +441,8 @@ void main(){
         if (!choreos.TryGetValue(ckey, out ch)) { ch = new Choreo(aspect, st); choreos[ckey] = ch; }
         float[] pal = ch.Palette(t);
         Pose[] pose;
-        float streak;
-        int n = ch.Evaluate(t, out pose, out streak);
+        float swoop;
+        int n = ch.Evaluate(t, out pose, out swoop);
 
         // background for this viewport
         GL.Disable(GL.DEPTH_TEST);
@@ -461,9 +461,9 @@ void main(){
         // camera
         float ct = (float)t;
         const float camD = Choreo.CAM_D;
-        // Streak pushes the eye sideways and back. With streak 0 the eye sits at (0, 0, camD)
+        // Swoop pushes the eye sideways and back. With swoop 0 the eye sits at (0, 0, camD)
         // looking at the origin.
-        V3 eye = new V3(1.1f * streak * (float)Math.Sin(ct * 0.23), 0.6f * streak * (float)Math.Sin(ct * 0.17 + 1.0), camD + 0.30f * streak);
+        V3 eye = new V3(1.1f * swoop * (float)Math.Sin(ct * 0.23), 0.6f * swoop * (float)Math.Sin(ct * 0.17 + 1.0), camD + 0.30f * swoop);
         float[] view = M4.LookAt(eye, new V3(0, 0, 0), new V3(0, 1, 0));
         // FOV = 2*atan(1/camD), so the view is exactly 2 units tall at the origin plane. With camD
         // 3 that is about 36.9 degrees.
@@ -487,9 +487,9 @@ void main(){
             if (rw < 0.15f) continue;
             // The allowed NDC range grows with object size over clip w. X is divided by aspect
             // because horizontal NDC spans more world units.
-            float motion = 1f + 2.6f * obj * 1.6f / rw * camD / aspect;
-            float motionY = 1f + 2.6f * obj * 1.6f / rw * camD;
-            if (Math.Abs(rx / rw) > motion || Math.Abs(ry / rw) > motionY) continue;
+            float limitX = 1f + 2.6f * obj * 1.6f / rw * camD / aspect;
+            float limitY = 1f + 2.6f * obj * 1.6f / rw * camD;
+            if (Math.Abs(rx / rw) > limitX || Math.Abs(ry / rw) > limitY) continue;
             // Capacity doubles whenever the next 20 floats would not fit.
             if (inst[kd].Length < (instN[kd] + 1) * 20) Array.Resize(ref inst[kd], inst[kd].Length * 2);
             float[] a = inst[kd];
